@@ -42,7 +42,8 @@ class Program
 			}
 		}
 
-		MessageBox.Show("Unity command line: \n\n" + rawArgs, "Debug", MessageBoxButtons.OK, MessageBoxIcon.Asterisk);
+		if(debug)
+			MessageBox.Show("Unity command line: \n\n" + rawArgs, "Debug", MessageBoxButtons.OK, MessageBoxIcon.Asterisk);
         
 		// With no path argument nothing is launched; the last non-flag argument wins if several
 		// are given.

@@ -56,7 +56,7 @@ public class ProgramTests
 	[InlineData("EDITOR {file}", new string[0], null)]
 	public void OpensScriptAtLine(string unityEditor, string[] args, string received)
 	{
-		Assert.Equal(new[] { Unity(args) }, Run(unityEditor, args));
+		Assert.Empty(Run(unityEditor, args));
 		Assert.Equal(received, Received());
 	}
 
@@ -66,7 +66,11 @@ public class ProgramTests
 	public void DebugShowsInvocation(string unityEditor, string[] args, DialogResult answer, string received)
 	{
 		var boxes = Run(unityEditor, args, DialogResult.OK, answer);
-		Assert.Equal(new[] { Unity(args), string.Format("Debug|Unity args: {0}\nUNITYEDITOR={1}\nEditor: {2}\nArguments: \"/p/a.cs\"", string.Join(" ", args), unityEditor.Replace("EDITOR", Editor), Editor) }, boxes);
+		var expected = new List<string> { string.Format("Debug|Unity args: {0}\nUNITYEDITOR={1}\nEditor: {2}\nArguments: \"/p/a.cs\"", string.Join(" ", args), unityEditor.Replace("EDITOR", Editor), Editor) };
+		// The command line Unity gave is shown only for Unity's own -debug flag.
+		if(Array.IndexOf(args, "-debug") >= 0)
+			expected.Insert(0, Unity(args));
+		Assert.Equal(expected, boxes);
 		Assert.Equal(received, Received());
 	}
 
@@ -75,13 +79,13 @@ public class ProgramTests
 	[InlineData("\"\" {file}", "UNITYEDITOR environment variable does not specify an editor.\nUNITYEDITOR=\"\" {file}")]
 	public void ReportsConfigurationError(string unityEditor, string message)
 	{
-		Assert.Equal(new[] { Unity("/p/a.cs"), "Error|" + message }, Run(unityEditor, new[] { "/p/a.cs" }));
+		Assert.Equal(new[] { "Error|" + message }, Run(unityEditor, new[] { "/p/a.cs" }));
 		Assert.Null(Received());
 	}
 
 	[Theory]
-	[InlineData("/nonexistent/editor {file}", 2, "/nonexistent/editor")]
-	[InlineData("\"\" -debug {file}", 3, "")]
+	[InlineData("/nonexistent/editor {file}", 1, "/nonexistent/editor")]
+	[InlineData("\"\" -debug {file}", 2, "")]
 	public void ReportsLaunchFailure(string unityEditor, int count, string editor)
 	{
 		var boxes = Run(unityEditor, new[] { "/p/a.cs" });
