@@ -65,10 +65,11 @@ public class ProgramTests
 	[InlineData("EDITOR -debug {file}", new[] { "/p/a.cs" }, DialogResult.OK, "/p/a.cs\n")]
 	public void DebugShowsInvocation(string unityEditor, string[] args, DialogResult answer, string received)
 	{
-		var boxes = Run(unityEditor, args, DialogResult.OK, answer);
+		// The command line Unity gave is shown, before the invocation, only for Unity's own -debug flag.
+		bool unityDebug = Array.IndexOf(args, "-debug") >= 0;
+		var boxes = unityDebug ? Run(unityEditor, args, DialogResult.OK, answer) : Run(unityEditor, args, answer);
 		var expected = new List<string> { string.Format("Debug|Unity args: {0}\nUNITYEDITOR={1}\nEditor: {2}\nArguments: \"/p/a.cs\"", string.Join(" ", args), unityEditor.Replace("EDITOR", Editor), Editor) };
-		// The command line Unity gave is shown only for Unity's own -debug flag.
-		if(Array.IndexOf(args, "-debug") >= 0)
+		if(unityDebug)
 			expected.Insert(0, Unity(args));
 		Assert.Equal(expected, boxes);
 		Assert.Equal(received, Received());
